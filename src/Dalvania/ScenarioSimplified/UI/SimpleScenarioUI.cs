@@ -1101,7 +1101,7 @@ namespace Dalvania.ScenarioSimplified.UI
 
             switch (tab.tabType)
             {
-                case TabType.QuestionAnswer:
+                case TabType.Question:
                     RenderQuestionAnswerTab(tabIndex, tab);
                     break;
                 case TabType.Summary:

@@ -1,0 +1,227 @@
+// Stand-in host driver (not Unity API): what the Unity player and a user's hands do, for the start
+// (play/) and the tests. Resets the world, sets the data folder, steps frames on simulated time,
+// prints the active UI as text, and clicks, types, toggles, chooses, slides and taps.
+using System;
+using System.Collections.Generic;
+using System.Text;
+using TMPro;
+using Unity.Services.Analytics;
+using Unity.Services.Authentication;
+using Unity.Services.Authentication.PlayerAccounts;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace UnityStandIn
+{
+    public static class StandInDriver
+    {
+        /// <summary>Simulated seconds per frame.</summary>
+        public const float FrameSeconds = 0.05f;
+
+        public static string DataFolder { get; private set; } = ".play-data";
+
+        public static float Time => World.Time;
+
+        /// <summary>Whether log lines are echoed to the console (the start shows them; tests read them through Application.logMessageReceived).</summary>
+        public static bool EchoLog
+        {
+            get => Application.EchoToConsole;
+            set => Application.EchoToConsole = value;
+        }
+
+        /// <summary>Destroys every object, stops the clock and the services, and uses the given data folder.</summary>
+        public static void Reset(string dataFolder)
+        {
+            World.Reset();
+            DataFolder = dataFolder;
+            PlayerPrefs.Reload();
+            AuthenticationService.ResetStandIn();
+            PlayerAccountService.ResetStandIn();
+            AnalyticsService.ResetStandIn();
+        }
+
+        public static void Step(int frames = 1)
+        {
+            for (int i = 0; i < frames; i++) World.Step(FrameSeconds);
+        }
+
+        /// <summary>Runs frames until the given simulated seconds have passed.</summary>
+        public static void Wait(float seconds)
+        {
+            float end = World.Time + seconds;
+            do
+            {
+                World.Step(FrameSeconds);
+            } while (World.Time < end - 1e-4f);
+            Settle();
+        }
+
+        /// <summary>Runs frames until no posted continuation or destroy is waiting (at most 100).</summary>
+        public static void Settle()
+        {
+            int frames = 0;
+            do
+            {
+                World.Step(FrameSeconds);
+            } while (World.HasPendingWork && ++frames < 100);
+        }
+
+        // ---- what a user does ----
+
+        public static bool Click(string name)
+        {
+            Button button = Find<Button>(name, true, out string why);
+            if (button == null) return Fail(why);
+            return Run(() => button.onClick.Invoke());
+        }
+
+        public static bool Type(string name, string text)
+        {
+            TMP_InputField field = Find<TMP_InputField>(name, true, out string why);
+            if (field == null) return Fail(why);
+            return Run(() => field.text = text);
+        }
+
+        public static bool SetToggle(string name, bool on)
+        {
+            Toggle toggle = Find<Toggle>(name, true, out string why);
+            if (toggle == null) return Fail(why);
+            return Run(() => toggle.isOn = on);
+        }
+
+        public static bool Choose(string name, int index)
+        {
+            TMP_Dropdown dropdown = Find<TMP_Dropdown>(name, true, out string why);
+            if (dropdown == null) return Fail(why);
+            if (index < 0 || index >= dropdown.options.Count) return Fail($"'{name}' has no option {index}.");
+            return Run(() => dropdown.value = index);
+        }
+
+        public static bool Slide(string name, float value)
+        {
+            Slider slider = Find<Slider>(name, true, out string why);
+            if (slider == null) return Fail(why);
+            return Run(() => slider.value = value);
+        }
+
+        /// <summary>A left mouse click at a screen point during one frame.</summary>
+        public static bool Tap(float x, float y)
+        {
+            Input.SetMouseClick(new Vector3(x, y, 0f));
+            Settle();
+            return true;
+        }
+
+        /// <summary>A pointer click on a text at the given character (see the TMPro stand-in's layout note).</summary>
+        public static bool ClickText(string name, int characterIndex)
+        {
+            TMP_Text text = Find<TMP_Text>(name, false, out string why);
+            if (text == null) return Fail(why);
+            var data = new PointerEventData { position = text.transform.position + new Vector3(characterIndex + 0.5f, 0f, 0f) };
+            return Run(() =>
+            {
+                foreach (Component c in text.gameObject.m_Components)
+                {
+                    if (c is IPointerClickHandler handler) handler.OnPointerClick(data);
+                }
+            });
+        }
+
+        private static bool Run(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
+            Settle();
+            return true;
+        }
+
+        private static bool Fail(string why)
+        {
+            Console.WriteLine("  ! " + why);
+            return false;
+        }
+
+        /// <summary>An active control found by its GameObject name or its label; a Selectable must be interactable.</summary>
+        private static T Find<T>(string name, bool byLabel, out string why) where T : Component
+        {
+            T inactiveMatch = null;
+            foreach (GameObject go in World.AllGameObjects())
+            {
+                if (!go.activeInHierarchy) continue;
+                T c = go.GetComponent<T>();
+                if (c == null) continue;
+                bool matches = Same(go.name, name) || (byLabel && Same(Label(go), name));
+                if (!matches) continue;
+                if (c is Selectable s && !s.IsInteractable())
+                {
+                    inactiveMatch = c;
+                    continue;
+                }
+                why = null;
+                return c;
+            }
+            why = inactiveMatch != null ? $"'{name}' can't be used right now (not interactable)." : $"No active '{name}' on screen.";
+            return null;
+        }
+
+        private static bool Same(string a, string b) =>
+            a != null && string.Equals(a.Trim(), b.Trim(), StringComparison.OrdinalIgnoreCase);
+
+        private static string Label(GameObject go)
+        {
+            TMP_Text label = go.GetComponentInChildren<TMP_Text>();
+            return label != null ? label.GetParsedText() : null;
+        }
+
+        // ---- what a user sees ----
+
+        /// <summary>The active UI as text: one element a line, indented under its panel.</summary>
+        public static string Screen()
+        {
+            var sb = new StringBuilder();
+            foreach (GameObject root in World.Roots.ToArray()) Print(root, 0, sb);
+            return sb.ToString();
+        }
+
+        private static void Print(GameObject go, int depth, StringBuilder sb)
+        {
+            if (!go.activeInHierarchy) return;
+            string line = go.transform is RectTransform ? Describe(go) : null;
+            if (line != null) sb.Append(' ', depth * 2).AppendLine(line);
+            if (go.GetComponent<Selectable>() != null) return;
+            foreach (Transform child in go.transform.m_Children.ToArray()) Print(child.gameObject, line != null ? depth + 1 : depth, sb);
+        }
+
+        private static string Describe(GameObject go)
+        {
+            if (go.GetComponent<Button>() is Button b) return $"[{Label(go) ?? go.name}]" + (b.IsInteractable() ? string.Empty : " (disabled)");
+            if (go.GetComponent<Toggle>() is Toggle t) return $"[{(t.isOn ? "x" : " ")}] {Label(go) ?? go.name}";
+            if (go.GetComponent<TMP_InputField>() is TMP_InputField f) return $"{go.name}: [{f.text}]" + (f.IsInteractable() ? string.Empty : " (disabled)");
+            if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown d)
+            {
+                string shown = d.value < d.options.Count ? d.options[d.value].text : string.Empty;
+                return $"{go.name}: <{shown}> (option {d.value} of 0..{d.options.Count - 1})";
+            }
+            if (go.GetComponent<Slider>() is Slider s) return $"{go.name}: {s.value:0.##} ({s.minValue:0.##}..{s.maxValue:0.##})";
+            if (go.GetComponent<TMP_Text>() is TMP_Text text)
+            {
+                string shown = text.GetParsedText().Replace("\n", " / ");
+                if (shown.Length == 0) return null;
+                return (text.fontStyle & FontStyles.Bold) != 0 ? $"**{shown}**" : (text.fontStyle & FontStyles.Strikethrough) != 0 ? $"~~{shown}~~" : shown;
+            }
+            if (go.GetComponent<Image>() is Image image)
+            {
+                if (image.sprite != null) return $"(image: {image.sprite.name})";
+                return go.transform.childCount > 0 ? go.name + ":" : $"({go.name})";
+            }
+            return null;
+        }
+    }
+}
