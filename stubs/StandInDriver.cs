@@ -148,27 +148,36 @@ namespace UnityStandIn
             return false;
         }
 
-        /// <summary>An active control found by its GameObject name or its label; a Selectable must be interactable.</summary>
+        /// <summary>
+        /// An active control found by its GameObject name or its label (a label's start is enough when
+        /// nothing matches whole); a Selectable must be interactable.
+        /// </summary>
         private static T Find<T>(string name, bool byLabel, out string why) where T : Component
         {
-            T inactiveMatch = null;
+            T disabled = null;
+            T byStart = null;
             foreach (GameObject go in World.AllGameObjects())
             {
-                if (!go.activeInHierarchy) continue;
-                T c = go.GetComponent<T>();
+                T c = go.activeInHierarchy ? go.GetComponent<T>() : null;
                 if (c == null) continue;
-                bool matches = Same(go.name, name) || (byLabel && Same(Label(go), name));
-                if (!matches) continue;
+                string label = byLabel ? Label(go) : null;
+                bool whole = Same(go.name, name) || Same(label, name);
+                bool start = label != null && label.StartsWith(name.Trim(), StringComparison.OrdinalIgnoreCase);
+                if (!whole && !start) continue;
                 if (c is Selectable s && !s.IsInteractable())
                 {
-                    inactiveMatch = c;
+                    disabled = disabled ?? c;
                     continue;
                 }
-                why = null;
-                return c;
+                if (whole)
+                {
+                    why = null;
+                    return c;
+                }
+                byStart = byStart ?? c;
             }
-            why = inactiveMatch != null ? $"'{name}' can't be used right now (not interactable)." : $"No active '{name}' on screen.";
-            return null;
+            why = byStart == null ? (disabled != null ? $"'{name}' can't be used right now (not interactable)." : $"No active '{name}' on screen.") : null;
+            return byStart;
         }
 
         private static bool Same(string a, string b) =>
@@ -187,7 +196,22 @@ namespace UnityStandIn
         {
             var sb = new StringBuilder();
             foreach (GameObject root in World.Roots.ToArray()) Print(root, 0, sb);
-            return sb.ToString();
+            var lines = new List<string>(sb.ToString().Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries));
+            return string.Concat(Collapse(lines).ConvertAll(l => l + Environment.NewLine));
+        }
+
+        /// <summary>Runs of the same entry (a row of stars) shown once with their count.</summary>
+        private static List<string> Collapse(List<string> items)
+        {
+            var result = new List<string>();
+            for (int i = 0; i < items.Count; i++)
+            {
+                int n = 1;
+                while (i + n < items.Count && items[i + n] == items[i]) n++;
+                result.Add(n > 1 ? $"{items[i]} x{n}" : items[i]);
+                i += n - 1;
+            }
+            return result;
         }
 
         private static void Print(GameObject go, int depth, StringBuilder sb)
@@ -199,9 +223,37 @@ namespace UnityStandIn
             foreach (Transform child in go.transform.m_Children.ToArray()) Print(child.gameObject, line != null ? depth + 1 : depth, sb);
         }
 
+        /// <summary>Every active text under a button, joined; "name" when it has none.</summary>
+        private static string ButtonText(GameObject go)
+        {
+            var parts = new List<string>();
+            var images = new List<string>();
+            Collect(go, parts, images);
+            parts.AddRange(Collapse(images));
+            return parts.Count > 0 ? string.Join(" | ", parts) : go.name;
+        }
+
+        private static void Collect(GameObject go, List<string> texts, List<string> images)
+        {
+            if (!go.activeInHierarchy) return;
+            if (go.GetComponent<TMP_Text>() is TMP_Text t && t.GetParsedText().Length > 0) texts.Add(t.GetParsedText());
+            if (go.GetComponent<Image>() is Image i && i.sprite != null) images.Add("(image: " + i.sprite.name + ")");
+            foreach (Transform child in go.transform.m_Children) Collect(child.gameObject, texts, images);
+        }
+
+        /// <summary>A label drawn in a colour other than white or black (a selection or highlight) shows it.</summary>
+        private static string LabelColor(GameObject go)
+        {
+            TMP_Text label = go.GetComponentInChildren<TMP_Text>();
+            if (label == null) return string.Empty;
+            Color c = label.color;
+            bool plain = (c.r == c.g && c.g == c.b && (c.r == 0f || c.r == 1f));
+            return plain ? string.Empty : $" #{(int)(c.r * 255):X2}{(int)(c.g * 255):X2}{(int)(c.b * 255):X2}";
+        }
+
         private static string Describe(GameObject go)
         {
-            if (go.GetComponent<Button>() is Button b) return $"[{Label(go) ?? go.name}]" + (b.IsInteractable() ? string.Empty : " (disabled)");
+            if (go.GetComponent<Button>() is Button b) return $"[{ButtonText(go)}]" + LabelColor(go) + (b.IsInteractable() ? string.Empty : " (disabled)");
             if (go.GetComponent<Toggle>() is Toggle t) return $"[{(t.isOn ? "x" : " ")}] {Label(go) ?? go.name}";
             if (go.GetComponent<TMP_InputField>() is TMP_InputField f) return $"{go.name}: [{f.text}]" + (f.IsInteractable() ? string.Empty : " (disabled)");
             if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown d)

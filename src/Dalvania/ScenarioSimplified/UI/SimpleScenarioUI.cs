@@ -862,15 +862,16 @@ namespace Dalvania.ScenarioSimplified.UI
                 return;
             }
 
-            string caseName = DepartmentManager.Instance != null
-                ? DepartmentManager.Instance.CurrentCaseName
+            string caseName = manager.ActiveScenario != null
+                ? manager.ActiveScenario.scenarioTitle
                 : string.Empty;
             string departmentName = DepartmentManager.Instance != null
                 && DepartmentManager.Instance.ActiveDepartment != null
                 ? DepartmentManager.Instance.ActiveDepartment.departmentName
                 : string.Empty;
             // Records the feedback-submitted analytics event when the review opens, whether or not
-            // the feedback panel was shown. Case and department names fall back to empty when
+            // the feedback panel was shown. The case is the one just finished (DepartmentManager has
+            // already moved on to the next one); the department falls back to empty when
             // DepartmentManager is absent.
             AnalyticsManager.Instance?.TrackFeedbackSubmitted(caseName, departmentName);
 
