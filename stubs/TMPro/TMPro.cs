@@ -11,9 +11,9 @@ using UnityEngine.UI;
 namespace TMPro
 {
     [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, Strikethrough = 64 }
+    public enum FontStyles { Normal = 0, Bold = 1, Strikethrough = 64 }
 
-    public enum TextAlignmentOptions { TopLeft, Top, Left, Center, MidlineLeft, Midline }
+    public enum TextAlignmentOptions { Left, MidlineLeft }
 
     public struct TMP_LinkInfo
     {
@@ -27,7 +27,6 @@ namespace TMPro
     public class TMP_TextInfo
     {
         public TMP_LinkInfo[] linkInfo = new TMP_LinkInfo[0];
-        public int linkCount;
     }
 
     public abstract class TMP_Text : Graphic
@@ -74,7 +73,7 @@ namespace TMPro
                         openId = null;
                     }
                 }
-                return new TMP_TextInfo { linkInfo = links.ToArray(), linkCount = links.Count };
+                return new TMP_TextInfo { linkInfo = links.ToArray() };
             }
         }
     }

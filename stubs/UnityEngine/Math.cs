@@ -10,8 +10,6 @@ namespace UnityEngine
 
         public static float Max(float a, float b) => Math.Max(a, b);
 
-        public static int Min(int a, int b) => Math.Min(a, b);
-
         public static float Clamp(float value, float min, float max) => Math.Clamp(value, min, max);
 
         /// <summary>Halves round to the even neighbour, as in Unity.</summary>
@@ -56,10 +54,6 @@ namespace UnityEngine
         }
 
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
-
-        public static Vector3 forward => new Vector3(0f, 0f, 1f);
-
-        public static Vector3 up => new Vector3(0f, 1f, 0f);
 
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
 

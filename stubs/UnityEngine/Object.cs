@@ -47,8 +47,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)World.Clone(original, parent);
 
-        public static T Instantiate<T>(T original) where T : Object => (T)World.Clone(original, null);
-
         public static T FindFirstObjectByType<T>() where T : Object => FindFirstObjectByType<T>(FindObjectsInactive.Exclude);
 
         public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
@@ -80,8 +78,6 @@ namespace UnityEngine
 
         public int layer;
         public string tag = "Untagged";
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
 

@@ -24,13 +24,7 @@ namespace UnityEngine
             set => m_Rotation = value;
         }
 
-        public Vector3 forward => m_Rotation * Vector3.forward;
-
-        public Transform parent
-        {
-            get => m_Parent;
-            set => SetParent(value, true);
-        }
+        public Transform parent => m_Parent;
 
         public int childCount => m_Children.Count;
 
