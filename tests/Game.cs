@@ -52,7 +52,7 @@ namespace Tests
         /// <summary>Runs frames until the game's own async call completes.</summary>
         public static T Await<T>(Task<T> task)
         {
-            for (int i = 0; i < 100 && !task.IsCompleted; i++) StandInDriver.Step();
+            Await((Task)task);
             return task.Result;
         }
 

@@ -182,7 +182,10 @@ namespace UnityEngine
             co.m_ResumeTime = co.m_Routine.Current is WaitForSeconds wait ? Time + wait.m_Seconds : 0f;
         }
 
-        /// <summary>One frame: posted continuations, Start, Update, coroutines, then destroys.</summary>
+        /// <summary>
+        /// One frame: posted continuations, Start, Update, coroutines, then destroys. A coroutine whose
+        /// owner was destroyed or deactivated is dropped here before it can resume.
+        /// </summary>
         internal static void Step(float deltaTime)
         {
             SynchronizationContext.SetSynchronizationContext(Context);
@@ -251,10 +254,6 @@ namespace UnityEngine
                 {
                     Sleep(mb);
                     if (mb.m_Awoken) Call(mb, "OnDestroy");
-                    foreach (Coroutine co in s_Coroutines)
-                    {
-                        if (co.m_Owner == mb) co.m_Done = true;
-                    }
                 }
                 c.m_Destroyed = true;
                 c.gameObject.m_Components.Remove(c);
@@ -272,10 +271,6 @@ namespace UnityEngine
             {
                 if (c is MonoBehaviour mb && mb.m_Awoken) Call(mb, "OnDestroy");
                 c.m_Destroyed = true;
-            }
-            foreach (Coroutine co in s_Coroutines)
-            {
-                if (co.m_Owner.gameObject == go) co.m_Done = true;
             }
             go.m_Destroyed = true;
         }
