@@ -702,6 +702,13 @@ public class AuthenticationManager : MonoBehaviour
             mainMenuPanel.SetActive(false);
         }
 
+        playerNameField.text = string.Empty;
+        playerNameField.gameObject.SetActive(true);
+        if (roleDropdown != null)
+        {
+            roleDropdown.gameObject.SetActive(true);
+        }
+
         usernamePanel.SetActive(true);
     }
 

@@ -42,6 +42,21 @@ namespace Tests
         }
 
         [Fact]
+        public void ProfileSetup_ASecondNewAccountInOneSessionEntersItsOwnNameAndRole()
+        {
+            Start();
+            SignUp();
+            Click("Sign Out");
+            Register("sam");
+            Shows("PlayerName: []");
+            Shows("[Save Details] (disabled)");
+            Type("PlayerName", "Sam");
+            Assert.True(StandInDriver.Choose("Role", 11));
+            Click("Save Details");
+            Shows("Welcome Sam");
+        }
+
+        [Fact]
         public void Scoring_AnswerChangedAfterGoingBackCountsOnce()
         {
             Start();
