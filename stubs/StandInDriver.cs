@@ -106,11 +106,10 @@ namespace UnityStandIn
         }
 
         /// <summary>A left mouse click at a screen point during one frame.</summary>
-        public static bool Tap(float x, float y)
+        public static void Tap(float x, float y)
         {
             Input.SetMouseClick(new Vector3(x, y, 0f));
             Settle();
-            return true;
         }
 
         /// <summary>A pointer click on a text at the given character (see the TMPro stand-in's layout note).</summary>

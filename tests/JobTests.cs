@@ -229,7 +229,6 @@ namespace Tests
             AnswerFeedback();
             Wait(2f);
             Shows("Choose a ward");
-            Shows("+ Crash cart");
         }
 
         [Fact]
@@ -350,14 +349,28 @@ namespace Tests
         }
 
         [Fact]
-        public void WorldObject_CrosshairHoverAndClick()
+        public void WorldObject_TheBaySignLeadsToTheNextBayOnlyOnceTheCaseIsComplete()
         {
             Start();
-            Shows("+ Crash cart");
-            Assert.True(StandInDriver.Tap(10f, 10f));
-            Assert.DoesNotContain(Log, l => l.StartsWith("[Ward]"));
-            Assert.True(StandInDriver.Tap(960f, 540f));
-            Logged("[Ward] Crash cart checked");
+            Click("Skip");
+            EnterWard("Cardiology");
+            PlayChestPain();
+            Click("Review");
+            AnswerFeedback();
+            Click("Continue");
+            Click("Finish");
+            Shows("+ Next patient");
+            StandInDriver.Tap(10f, 10f);
+            DoesNotShow("(Transition)");
+            Wait(12f);
+            StandInDriver.Tap(960f, 540f);
+            Wait(2f);
+            Shows("Palpitations");
+
+            BeginCase();
+            StandInDriver.Tap(960f, 540f);
+            DoesNotShow("(Transition)");
+            Click("When did it start?");
         }
 
         [Fact]

@@ -211,7 +211,8 @@ namespace UnityEngine
             {
                 if (co.m_Done) continue;
                 if (co.m_Owner.m_Destroyed || !co.m_Owner.gameObject.activeInHierarchy) co.m_Done = true;
-                else if (Frame >= co.m_ResumeFrame && Time >= co.m_ResumeTime) Advance(co);
+                // 1 ms allows for the float sum of frame steps, so WaitForSeconds(N) resumes after N seconds.
+                else if (Frame >= co.m_ResumeFrame && Time >= co.m_ResumeTime - 1e-3f) Advance(co);
             }
             s_Coroutines.RemoveAll(co => co.m_Done);
 
