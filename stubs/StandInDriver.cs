@@ -17,16 +17,15 @@ namespace UnityStandIn
     public static class StandInDriver
     {
         /// <summary>Simulated seconds per frame.</summary>
-        public const float FrameSeconds = 0.05f;
+        private const float FrameSeconds = 0.05f;
 
-        public static string DataFolder { get; private set; } = ".play-data";
+        internal static string DataFolder { get; private set; } = ".play-data";
 
         public static float Time => World.Time;
 
         /// <summary>Whether log lines are echoed to the console (the start shows them; tests read them through Application.logMessageReceived).</summary>
         public static bool EchoLog
         {
-            get => Application.EchoToConsole;
             set => Application.EchoToConsole = value;
         }
 
@@ -163,7 +162,7 @@ namespace UnityStandIn
                 bool whole = Same(go.name, name) || Same(label, name);
                 bool start = label != null && label.StartsWith(name.Trim(), StringComparison.OrdinalIgnoreCase);
                 if (!whole && !start) continue;
-                if (c is Selectable s && !s.IsInteractable())
+                if (c is Selectable s && !s.interactable)
                 {
                     disabled = disabled ?? c;
                     continue;
@@ -252,9 +251,9 @@ namespace UnityStandIn
 
         private static string Describe(GameObject go)
         {
-            if (go.GetComponent<Button>() is Button b) return $"[{ButtonText(go)}]" + LabelColor(go) + (b.IsInteractable() ? string.Empty : " (disabled)");
+            if (go.GetComponent<Button>() is Button b) return $"[{ButtonText(go)}]" + LabelColor(go) + (b.interactable ? string.Empty : " (disabled)");
             if (go.GetComponent<Toggle>() is Toggle t) return $"[{(t.isOn ? "x" : " ")}] {Label(go) ?? go.name}";
-            if (go.GetComponent<TMP_InputField>() is TMP_InputField f) return $"{go.name}: [{f.text}]" + (f.IsInteractable() ? string.Empty : " (disabled)");
+            if (go.GetComponent<TMP_InputField>() is TMP_InputField f) return $"{go.name}: [{f.text}]" + (f.interactable ? string.Empty : " (disabled)");
             if (go.GetComponent<TMP_Dropdown>() is TMP_Dropdown d)
             {
                 string shown = d.value < d.options.Count ? d.options[d.value].text : string.Empty;

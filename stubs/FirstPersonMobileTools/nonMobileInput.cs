@@ -6,12 +6,7 @@ namespace FirstPersonMobileTools.DynamicFirstPerson
 {
     public class nonMobileInput : MonoBehaviour
     {
-        private bool _inputEnabled = true;
-
-        public void SetAllInputEnabled(bool enabled)
-        {
-            _inputEnabled = enabled;
-            Debug.Log("[nonMobileInput] Desktop input " + (_inputEnabled ? "on" : "off") + ".");
-        }
+        public void SetAllInputEnabled(bool enabled) =>
+            Debug.Log("[nonMobileInput] Desktop input " + (enabled ? "on" : "off") + ".");
     }
 }

@@ -43,31 +43,21 @@ namespace Unity.Services.Authentication
 
         public bool SessionTokenExists => PlayerPrefs.GetString(SessionTokenKey, string.Empty).Length > 0;
 
-        /// <summary>With a session token, signs that token's player back in; otherwise makes a new anonymous player.</summary>
+        /// <summary>Signs the session token's player back in (the game calls it only when a token exists).</summary>
         public async Task SignInAnonymouslyAsync()
         {
             await Task.Yield();
-            EnsureSignedOut();
             AccountStore store = AccountStore.Load();
             string token = PlayerPrefs.GetString(SessionTokenKey, string.Empty);
-            Account account;
-            if (token.Length > 0)
-            {
-                account = store.FindByPlayerId(store.sessions.TryGetValue(token, out string id) ? id : null);
-                if (account == null) throw new AuthenticationException(AuthenticationErrorCodes.InvalidParameters, "Invalid session token.");
-                store.sessions.Remove(token);
-            }
-            else
-            {
-                account = store.Create(null, null, null);
-            }
+            Account account = store.FindByPlayerId(store.sessions.TryGetValue(token, out string id) ? id : null);
+            if (account == null) throw new AuthenticationException(AuthenticationErrorCodes.InvalidParameters, "Invalid session token.");
+            store.sessions.Remove(token);
             SignIn(store, account);
         }
 
         public async Task SignUpWithUsernamePasswordAsync(string username, string password)
         {
             await Task.Yield();
-            EnsureSignedOut();
             AccountStore store = AccountStore.Load();
             if (store.FindByUsername(username) != null)
             {
@@ -79,7 +69,6 @@ namespace Unity.Services.Authentication
         public async Task SignInWithUsernamePasswordAsync(string username, string password)
         {
             await Task.Yield();
-            EnsureSignedOut();
             AccountStore store = AccountStore.Load();
             Account account = store.FindByUsername(username);
             if (account == null || account.passwordHash != Hash(password))
@@ -89,26 +78,17 @@ namespace Unity.Services.Authentication
             SignIn(store, account);
         }
 
-        /// <summary>Signs in the player linked to the Player Accounts token's Unity account, made on first use.</summary>
+        /// <summary>Signs in the player linked to the stand-in Unity account, made on first use.</summary>
         public async Task SignInWithUnityAsync(string accessToken)
         {
             await Task.Yield();
-            EnsureSignedOut();
-            if (!PlayerAccountService.Instance.IsIssued(accessToken))
-            {
-                throw new AuthenticationException(AuthenticationErrorCodes.InvalidParameters, "Invalid Unity access token.");
-            }
             AccountStore store = AccountStore.Load();
             Account account = store.accounts.Find(a => a.unityAccount == PlayerAccountService.StandInAccountId)
                 ?? store.Create(null, null, PlayerAccountService.StandInAccountId);
             SignIn(store, account);
         }
 
-        public void SignOut(bool clearCredentials = false)
-        {
-            PlayerId = null;
-            if (clearCredentials) ClearSessionToken();
-        }
+        public void SignOut(bool clearCredentials = false) => PlayerId = null;
 
         public void ClearSessionToken()
         {
@@ -117,15 +97,6 @@ namespace Unity.Services.Authentication
             store.Save();
             PlayerPrefs.DeleteKey(SessionTokenKey);
             PlayerPrefs.Save();
-        }
-
-        private void EnsureSignedOut()
-        {
-            if (IsSignedIn)
-            {
-                throw new AuthenticationException(AuthenticationErrorCodes.ClientInvalidUserState,
-                    "Invalid state for this operation. The player is already signed in.");
-            }
         }
 
         private void SignIn(AccountStore store, Account account)
@@ -167,9 +138,9 @@ namespace Unity.Services.Authentication
             File.WriteAllText(FilePath, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
         }
 
-        internal Account FindByUsername(string username) => accounts.Find(a => a.username != null && a.username == username);
+        internal Account FindByUsername(string username) => accounts.Find(a => a.username == username);
 
-        internal Account FindByPlayerId(string playerId) => playerId == null ? null : accounts.Find(a => a.playerId == playerId);
+        internal Account FindByPlayerId(string playerId) => accounts.Find(a => a.playerId == playerId);
 
         internal Account Create(string username, string passwordHash, string unityAccount)
         {
@@ -213,7 +184,5 @@ namespace Unity.Services.Authentication.PlayerAccounts
         }
 
         public void SignOut() => AccessToken = null;
-
-        internal bool IsIssued(string token) => !string.IsNullOrEmpty(token) && token == AccessToken;
     }
 }

@@ -43,7 +43,7 @@ namespace Unity.Services.CloudSave
             var items = new Dictionary<string, Item>();
             foreach (string key in keys)
             {
-                if (saved.TryGetValue(key, out string json)) items[key] = new Item(key, new ItemValue(json));
+                if (saved.TryGetValue(key, out string json)) items[key] = new Item(new ItemValue(json));
             }
             return items;
         }
@@ -66,13 +66,10 @@ namespace Unity.Services.CloudSave.Models
 {
     public sealed class Item
     {
-        internal Item(string key, ItemValue value)
+        internal Item(ItemValue value)
         {
-            Key = key;
             Value = value;
         }
-
-        public string Key { get; }
 
         public ItemValue Value { get; }
     }

@@ -13,7 +13,7 @@ namespace TMPro
     [Flags]
     public enum FontStyles { Normal = 0, Bold = 1, Strikethrough = 64 }
 
-    public enum TextAlignmentOptions { Left, MidlineLeft }
+    public enum TextAlignmentOptions { MidlineLeft }
 
     public struct TMP_LinkInfo
     {
@@ -139,7 +139,6 @@ namespace TMPro
 
         [SerializeField] private int m_Value;
         public List<OptionData> options = new List<OptionData>();
-        public TMP_Text captionText;
         public DropdownEvent onValueChanged = new DropdownEvent();
 
         public int value
@@ -150,7 +149,6 @@ namespace TMPro
                 int clamped = options.Count == 0 ? 0 : Math.Clamp(value, 0, options.Count - 1);
                 if (m_Value == clamped) return;
                 m_Value = clamped;
-                RefreshShownValue();
                 onValueChanged.Invoke(clamped);
             }
         }
@@ -159,18 +157,13 @@ namespace TMPro
         {
             options.Clear();
             m_Value = 0;
-            RefreshShownValue();
         }
 
         public void AddOptions(List<string> newOptions)
         {
             foreach (string option in newOptions) options.Add(new OptionData(option));
-            RefreshShownValue();
         }
 
-        public void RefreshShownValue()
-        {
-            if (captionText != null) captionText.text = m_Value < options.Count ? options[m_Value].text : string.Empty;
-        }
+        public void RefreshShownValue() { }
     }
 }

@@ -24,7 +24,7 @@ namespace UnityEngine.UI
 
     public class Selectable : MonoBehaviour
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint }
 
         [SerializeField] private bool m_Interactable = true;
         public Graphic targetGraphic;
@@ -35,8 +35,6 @@ namespace UnityEngine.UI
             get => m_Interactable;
             set => m_Interactable = value;
         }
-
-        public bool IsInteractable() => m_Interactable && enabled;
     }
 
     public class Button : Selectable
@@ -54,20 +52,12 @@ namespace UnityEngine.UI
 
     public class Toggle : Selectable
     {
-        public class ToggleEvent : UnityEvent<bool> { }
-
         [SerializeField] private bool m_IsOn;
-        public ToggleEvent onValueChanged = new ToggleEvent();
 
         public bool isOn
         {
             get => m_IsOn;
-            set
-            {
-                if (m_IsOn == value) return;
-                m_IsOn = value;
-                onValueChanged.Invoke(value);
-            }
+            set => m_IsOn = value;
         }
     }
 
@@ -85,7 +75,7 @@ namespace UnityEngine.UI
             get => m_Value;
             set
             {
-                float clamped = Mathf.Clamp(value, minValue, maxValue);
+                float clamped = System.Math.Clamp(value, minValue, maxValue);
                 if (m_Value == clamped) return;
                 m_Value = clamped;
                 onValueChanged.Invoke(clamped);

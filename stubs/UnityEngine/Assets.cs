@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     public class Sprite : Object
     {
-        public Rect rect = new Rect(0f, 0f, 100f, 100f);
+        public Rect rect = new Rect { width = 100f, height = 100f };
     }
 
     public class AudioClip : Object
@@ -36,9 +36,9 @@ namespace UnityEngine
         public void SetBool(string name, bool value) => m_Bools[name] = value;
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperCenter }
 
     public class Canvas : Behaviour
     {

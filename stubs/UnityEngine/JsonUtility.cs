@@ -1,6 +1,7 @@
 // Stand-in for Unity's JsonUtility: reads and writes the public and [SerializeField] fields of an
-// object and of its [Serializable] classes, lists and arrays. Enums are numbers (a name is read
-// too); a Sprite or AudioClip is written as its name and read back as a blank placeholder.
+// object and of its [Serializable] classes and lists. Enums are read from a number or a name; a
+// Sprite or AudioClip is read from its name as a blank placeholder. Writing covers the strings,
+// numbers, bools, lists and classes of the progress data, the only thing written.
 using System;
 using System.Collections;
 using System.IO;
@@ -12,13 +13,10 @@ namespace UnityEngine
 {
     public static class JsonUtility
     {
-        public static string ToJson(object obj) => ToJson(obj, false);
-
-        public static string ToJson(object obj, bool prettyPrint)
+        public static string ToJson(object obj)
         {
-            if (obj == null) return string.Empty;
             using var stream = new MemoryStream();
-            using (var writer = new Utf8JsonWriter(stream, new JsonWriterOptions { Indented = prettyPrint }))
+            using (var writer = new Utf8JsonWriter(stream))
             {
                 WriteValue(writer, obj);
             }
@@ -27,7 +25,6 @@ namespace UnityEngine
 
         public static T FromJson<T>(string json)
         {
-            if (string.IsNullOrEmpty(json)) return default;
             object target = Activator.CreateInstance(typeof(T), true);
             FromJsonOverwrite(json, target);
             return (T)target;
@@ -53,21 +50,11 @@ namespace UnityEngine
             if (type == typeof(string)) return v.GetString();
             if (type == typeof(int)) return v.GetInt32();
             if (type == typeof(float)) return v.GetSingle();
-            if (type == typeof(double)) return v.GetDouble();
-            if (type == typeof(long)) return v.GetInt64();
             if (type == typeof(bool)) return v.GetBoolean();
             if (type.IsEnum) return v.ValueKind == JsonValueKind.String ? Enum.Parse(type, v.GetString()) : Enum.ToObject(type, v.GetInt32());
             if (type == typeof(Sprite)) return new Sprite { name = v.GetString() };
             if (type == typeof(AudioClip)) return new AudioClip { name = v.GetString() };
             if (typeof(Object).IsAssignableFrom(type)) return null;
-            if (type.IsArray)
-            {
-                Type elementType = type.GetElementType();
-                Array array = Array.CreateInstance(elementType, v.GetArrayLength());
-                int i = 0;
-                foreach (JsonElement item in v.EnumerateArray()) array.SetValue(ReadValue(item, elementType), i++);
-                return array;
-            }
             if (typeof(IList).IsAssignableFrom(type) && type.IsGenericType)
             {
                 var list = (IList)Activator.CreateInstance(type);
@@ -83,18 +70,10 @@ namespace UnityEngine
         {
             switch (value)
             {
-                case null: w.WriteNullValue(); return;
                 case string s: w.WriteStringValue(s); return;
                 case bool b: w.WriteBooleanValue(b); return;
                 case int i: w.WriteNumberValue(i); return;
-                case long l: w.WriteNumberValue(l); return;
-                case float f: w.WriteNumberValue(f); return;
-                case double d: w.WriteNumberValue(d); return;
-                case Enum e: w.WriteNumberValue(Convert.ToInt32(e)); return;
-                case Sprite _:
-                case AudioClip _:
-                    w.WriteStringValue(((Object)value).name); return;
-                case IList list when !(value is Object):
+                case IList list:
                     w.WriteStartArray();
                     foreach (object item in list) WriteValue(w, item);
                     w.WriteEndArray();

@@ -9,7 +9,7 @@ namespace UnityEngine
 {
     public enum FindObjectsInactive { Exclude, Include }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     public class Object
     {
@@ -24,8 +24,6 @@ namespace UnityEngine
 
         private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.m_Destroyed;
 
-        public static implicit operator bool(Object o) => !IsNull(o);
-
         public static bool operator ==(Object a, Object b)
         {
             bool aNull = IsNull(a);
@@ -39,8 +37,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : (other == null && IsNull(this));
 
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
-
-        public override string ToString() => name;
 
         /// <summary>Destroyed at the end of the current frame, as in Unity.</summary>
         public static void Destroy(Object obj) => World.ScheduleDestroy(obj);
@@ -150,12 +146,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        internal void ReplaceTransform(Transform replacement)
-        {
-            m_Components[m_Components.IndexOf(m_Transform)] = replacement;
-            m_Transform = replacement;
-        }
     }
 
     public class Component : Object
@@ -166,12 +156,6 @@ namespace UnityEngine
 
         public Transform transform => m_GameObject.transform;
 
-        public override string name
-        {
-            get => m_GameObject != null ? m_GameObject.name : base.name;
-            set { if (m_GameObject != null) m_GameObject.name = value; }
-        }
-
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentInChildren<T>(includeInactive);
@@ -181,20 +165,6 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        [SerializeField] private bool m_Enabled = true;
-
-        public bool enabled
-        {
-            get => m_Enabled;
-            set
-            {
-                if (m_Enabled == value) return;
-                m_Enabled = value;
-                World.EnabledChanged(this);
-            }
-        }
-
-        public bool isActiveAndEnabled => m_Enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour

@@ -8,7 +8,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider;
-        public Vector3 point;
         public float distance;
     }
 
@@ -23,12 +22,10 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled = true;
     }
 
     public class BoxCollider : Collider
     {
-        public Vector3 center;
         public Vector3 size = new Vector3(1f, 1f, 1f);
     }
 
@@ -42,8 +39,8 @@ namespace UnityEngine
             bool found = false;
             foreach (BoxCollider box in Object.FindObjectsByType<BoxCollider>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
             {
-                if (!box.enabled || (layerMask & (1 << box.gameObject.layer)) == 0) continue;
-                Vector3 c = box.transform.position + box.center;
+                if ((layerMask & (1 << box.gameObject.layer)) == 0) continue;
+                Vector3 c = box.transform.position;
                 Vector3 h = box.size * 0.5f;
                 if (!Slab(ray.origin.x, ray.direction.x, c.x - h.x, c.x + h.x, out float n0, out float f0)) continue;
                 if (!Slab(ray.origin.y, ray.direction.y, c.y - h.y, c.y + h.y, out float n1, out float f1)) continue;
@@ -52,7 +49,7 @@ namespace UnityEngine
                 float far = Math.Min(f0, Math.Min(f1, f2));
                 if (near > far || near > maxDistance || (found && near >= hitInfo.distance)) continue;
                 found = true;
-                hitInfo = new RaycastHit { collider = box, distance = near, point = ray.origin + ray.direction * near };
+                hitInfo = new RaycastHit { collider = box, distance = near };
             }
             return found;
         }
@@ -79,14 +76,14 @@ namespace UnityEngine
         public int pixelWidth = 1920;
         public int pixelHeight = 1080;
 
-        /// <summary>The first enabled camera tagged MainCamera on an active object.</summary>
+        /// <summary>The first camera tagged MainCamera on an active object.</summary>
         public static Camera main
         {
             get
             {
                 foreach (Camera cam in FindObjectsByType<Camera>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
                 {
-                    if (cam.enabled && cam.gameObject.tag == "MainCamera") return cam;
+                    if (cam.gameObject.tag == "MainCamera") return cam;
                 }
                 return null;
             }
@@ -104,7 +101,7 @@ namespace UnityEngine
             ViewportPointToRay(new Vector3(screen.x / pixelWidth, screen.y / pixelHeight, 0f));
     }
 
-    public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
+    public enum TouchPhase { Began }
 
     public struct Touch
     {

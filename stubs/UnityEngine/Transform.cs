@@ -28,8 +28,6 @@ namespace UnityEngine
 
         public int childCount => m_Children.Count;
 
-        public Transform GetChild(int index) => m_Children[index];
-
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
             if (m_Parent == newParent) return;
@@ -37,14 +35,12 @@ namespace UnityEngine
             if (m_Parent != null) m_Parent.m_Children.Remove(this);
             else World.RemoveRoot(gameObject);
             m_Parent = newParent;
-            if (newParent != null) newParent.m_Children.Add(this);
-            else World.AddRoot(gameObject);
+            newParent.m_Children.Add(this);
             World.ActiveChanged(gameObject, was);
         }
 
         public void SetAsFirstSibling()
         {
-            if (m_Parent == null) return;
             m_Parent.m_Children.Remove(this);
             m_Parent.m_Children.Insert(0, this);
         }

@@ -62,7 +62,7 @@ namespace UnityEngine
                 Call(mb, "Awake");
             }
 
-            if (!mb.m_Destroyed && mb.enabled && !mb.m_OnEnableCalled && mb.gameObject.activeInHierarchy)
+            if (!mb.m_Destroyed && !mb.m_OnEnableCalled && mb.gameObject.activeInHierarchy)
             {
                 mb.m_OnEnableCalled = true;
                 Call(mb, "OnEnable");
@@ -109,18 +109,6 @@ namespace UnityEngine
             {
                 if (c is MonoBehaviour mb) Sleep(mb);
             }
-
-            foreach (Coroutine co in s_Coroutines)
-            {
-                if (co.m_Owner.gameObject == go) co.m_Done = true;
-            }
-        }
-
-        internal static void EnabledChanged(Behaviour b)
-        {
-            if (!(b is MonoBehaviour mb) || !mb.gameObject.activeInHierarchy) return;
-            if (mb.enabled) Wake(mb);
-            else Sleep(mb);
         }
 
         private static void Call(MonoBehaviour mb, string method)
@@ -151,7 +139,7 @@ namespace UnityEngine
         {
             if (!owner.gameObject.activeInHierarchy)
             {
-                Debug.LogError($"Coroutine couldn't be started because the game object '{owner.name}' is inactive!");
+                Debug.LogError($"Coroutine couldn't be started because the game object '{owner.gameObject.name}' is inactive!");
                 return null;
             }
 
@@ -195,7 +183,7 @@ namespace UnityEngine
 
             foreach (MonoBehaviour mb in s_Behaviours.ToArray())
             {
-                if (!mb.m_Destroyed && mb.m_Awoken && !mb.m_Started && mb.isActiveAndEnabled)
+                if (!mb.m_Destroyed && mb.m_Awoken && !mb.m_Started && mb.gameObject.activeInHierarchy)
                 {
                     mb.m_Started = true;
                     Call(mb, "Start");
@@ -204,7 +192,7 @@ namespace UnityEngine
 
             foreach (MonoBehaviour mb in s_Behaviours.ToArray())
             {
-                if (!mb.m_Destroyed && mb.m_Started && mb.isActiveAndEnabled) Call(mb, "Update");
+                if (!mb.m_Destroyed && mb.m_Started && mb.gameObject.activeInHierarchy) Call(mb, "Update");
             }
 
             foreach (Coroutine co in s_Coroutines.ToArray())
@@ -249,19 +237,12 @@ namespace UnityEngine
                 else RemoveRoot(go);
                 DestroyTree(go);
             }
-            else if (obj is Component c && !(c is Transform))
+            else if (obj is MonoBehaviour mb)
             {
-                if (c is MonoBehaviour mb)
-                {
-                    Sleep(mb);
-                    if (mb.m_Awoken) Call(mb, "OnDestroy");
-                }
-                c.m_Destroyed = true;
-                c.gameObject.m_Components.Remove(c);
-            }
-            else
-            {
-                obj.m_Destroyed = true;
+                Sleep(mb);
+                if (mb.m_Awoken) Call(mb, "OnDestroy");
+                mb.m_Destroyed = true;
+                mb.gameObject.m_Components.Remove(mb);
             }
         }
 
@@ -351,30 +332,17 @@ namespace UnityEngine
         {
             switch (value)
             {
-                case null:
-                    return null;
                 case Object o:
                     return map.TryGetValue(o, out Object copy) ? copy : o;
                 case Events.UnityEventBase e:
                     return Activator.CreateInstance(e.GetType());
-                case string _:
-                    return value;
                 case Array array:
                     Array newArray = Array.CreateInstance(array.GetType().GetElementType(), array.Length);
                     for (int i = 0; i < array.Length; i++) newArray.SetValue(CopyValue(array.GetValue(i), map), i);
                     return newArray;
-                case IList list when value.GetType().IsGenericType:
-                    var newList = (IList)Activator.CreateInstance(value.GetType());
-                    foreach (object item in list) newList.Add(CopyValue(item, map));
-                    return newList;
+                default:
+                    return value;
             }
-
-            Type type = value.GetType();
-            if (type.IsValueType) return value;
-            if (!type.IsDefined(typeof(SerializableAttribute), false)) return null;
-            object clone = Activator.CreateInstance(type, true);
-            CopyFields(value, clone, map);
-            return clone;
         }
     }
 
@@ -387,8 +355,6 @@ namespace UnityEngine
         {
             lock (m_Queue) m_Queue.Enqueue((d, state));
         }
-
-        public override void Send(SendOrPostCallback d, object state) => d(state);
 
         internal bool HasPending
         {
