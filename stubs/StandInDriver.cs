@@ -52,7 +52,7 @@ namespace UnityStandIn
             do
             {
                 World.Step(FrameSeconds);
-            } while (World.Time < end - 1e-4f);
+            } while (World.Time < end - World.TimeTolerance);
             Settle();
         }
 

@@ -19,6 +19,9 @@ namespace UnityEngine
 
         internal static readonly FrameSynchronizationContext Context = new FrameSynchronizationContext();
         internal static float Time;
+
+        /// <summary>How far the float sum of frame steps may fall short of a due time (1 ms).</summary>
+        internal const float TimeTolerance = 1e-3f;
         internal static int Frame;
 
         internal static void AddRoot(GameObject go) => s_Roots.Add(go);
@@ -199,8 +202,7 @@ namespace UnityEngine
             {
                 if (co.m_Done) continue;
                 if (co.m_Owner.m_Destroyed || !co.m_Owner.gameObject.activeInHierarchy) co.m_Done = true;
-                // 1 ms allows for the float sum of frame steps, so WaitForSeconds(N) resumes after N seconds.
-                else if (Frame >= co.m_ResumeFrame && Time >= co.m_ResumeTime - 1e-3f) Advance(co);
+                else if (Frame >= co.m_ResumeFrame && Time >= co.m_ResumeTime - TimeTolerance) Advance(co);
             }
             s_Coroutines.RemoveAll(co => co.m_Done);
 
