@@ -39,7 +39,7 @@ public class AuthenticationManager : MonoBehaviour
     [Tooltip("Username field (UI label may say Email address). Must meet Unity username rules.")]
     public TMP_InputField credentialUsernameField;
     public TMP_InputField credentialPasswordField;
-    [Tooltip("When checked, successful sign-in/sign-up saves credentials for next visit.")]
+    [Tooltip("When checked, successful sign-in/sign-up saves the username for next visit.")]
     [SerializeField] private Toggle rememberMeToggle;
     private const string RememberUsernameKey = "auth_remember_username";
     private const string RememberPasswordKey = "auth_remember_password";
@@ -93,6 +93,7 @@ public class AuthenticationManager : MonoBehaviour
         else
         {
             Destroy(gameObject);
+            return;
         }
 
         await UnityServices.InitializeAsync();
@@ -385,7 +386,7 @@ public class AuthenticationManager : MonoBehaviour
     private static void SaveRememberedCredentials(string username, string password)
     {
         PlayerPrefs.SetString(RememberUsernameKey, username ?? string.Empty);
-        PlayerPrefs.SetString(RememberPasswordKey, EncodeRememberedPassword(password ?? string.Empty));
+        PlayerPrefs.DeleteKey(RememberPasswordKey);
         PlayerPrefs.Save();
     }
 
@@ -621,7 +622,7 @@ public class AuthenticationManager : MonoBehaviour
             await ResolveProfileAfterLogin();
             Debug.Log("Unity Login Success!");
         }
-        catch (AuthenticationException ex)
+        catch (RequestFailedException ex)
         {
             Debug.LogError($"Unity Sign-In Failed: {ex.Message}");
             CancelPendingMyProgressLogin();

@@ -745,12 +745,12 @@ public class DepartmentManager : MonoBehaviour
             return;
         }
 
-        // The local snapshot is built before the cloud load, and the merged result is written both
+        // The local snapshot is built after the cloud load, and the merged result is written both
         // locally and back to the cloud, so each side ends up holding the union.
         try
         {
-            DepartmentProgressCloudData local = BuildLocalSnapshot();
             DepartmentProgressCloudData cloud = await sync.LoadDepartmentProgress();
+            DepartmentProgressCloudData local = BuildLocalSnapshot();
             DepartmentProgressCloudData merged = MergeSnapshots(local, cloud);
             ApplySnapshot(merged);
             await sync.SaveDepartmentProgress(merged);

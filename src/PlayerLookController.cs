@@ -2,8 +2,8 @@ using FirstPersonMobileTools.DynamicFirstPerson;
 using UnityEngine;
 
 /// <summary>
-/// The player's view during a case: switches the desktop input off and turns the player to face
-/// the nurse or the patient.
+/// The player's view during a case: switches the desktop input off (and on again when the case
+/// ends) and turns the player to face the nurse or the patient.
 /// </summary>
 public class PlayerLookController : MonoBehaviour
 {
@@ -16,6 +16,14 @@ public class PlayerLookController : MonoBehaviour
         if (nonMobInput != null)
         {
             nonMobInput.SetAllInputEnabled(false);
+        }
+    }
+
+    public void EnableControls()
+    {
+        if (nonMobInput != null)
+        {
+            nonMobInput.SetAllInputEnabled(true);
         }
     }
 

@@ -12,9 +12,11 @@ namespace Tests
     public class JobTests
     {
         [Fact]
-        public void SignUpAndSignIn_RememberMeFillsTheFormAndAnErrorShowsBriefly()
+        public void SignUpAndSignIn_RememberMeFillsTheUsernameAndAnErrorShowsBriefly()
         {
             Start();
+            // A second manager, as a scene reload brings, leaves the first one alone.
+            Object.Instantiate(AuthenticationManager.Instance.gameObject, AuthenticationManager.Instance.transform.parent);
             Click("Log In");
             Shows("Notification:\n  Please enter a username.");
             Wait(2.1f);
@@ -24,9 +26,12 @@ namespace Tests
             Register();
             Type("PlayerName", "Ann");
             Click("Save Details");
+            Assert.DoesNotContain(Log, l => l.Contains("sign-up request failed"));
+            Assert.False(PlayerPrefs.HasKey("auth_remember_password"));
             Click("Sign Out");
             Shows("Username: [ann]");
-            Shows("Password: [Secret#123]");
+            Shows("Password: []");
+            Type("Password", "Secret#123");
             Click("Log In");
             Shows("Welcome Ann");
         }
@@ -141,6 +146,7 @@ namespace Tests
             Click("Continue");
             Shows("Scenario Complete!");
             Shows("[Next Patient]");
+            Assert.Equal("[nonMobileInput] Desktop input on.", Log.FindLast(l => l.StartsWith("[nonMobileInput]")));
         }
 
         [Fact]

@@ -267,6 +267,7 @@ namespace Dalvania.ScenarioSimplified
             _mcqAnsweredCount = 0;
             _scoredMCQIndices.Clear();
             _mcqPlayerChoices.Clear();
+            if (playerLookController != null) playerLookController.EnableControls();
             SetPhase(ScenarioPhase.Inactive);
         }
 
@@ -875,6 +876,8 @@ namespace Dalvania.ScenarioSimplified
                     }
                 }
             }
+
+            if (playerLookController != null) playerLookController.EnableControls();
 
             // The phase is set before the event so that completion handlers already see Complete.
             SetPhase(ScenarioPhase.Complete);

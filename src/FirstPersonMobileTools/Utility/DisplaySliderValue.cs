@@ -31,7 +31,7 @@ namespace FirstPersonMobileTools.Utility
         {
 			// Needs a TextMeshProUGUI on this same object.
 			Text = GetComponent<TextMeshProUGUI>();
-			Text.text = slider.value.ToString();
+			Set_Value = slider.value;
 		}
 	}
 }
