@@ -4,7 +4,7 @@ using UnityEngine.UI;
 
 /// <summary>
 /// Review screen that lists every scenario in the current department with
-/// its correct responses and attends.
+/// its correct responses and questions asked.
 ///
 /// When the back button is tapped here we hide ourselves and emit an onBack
 /// callback so the caller can restore the previous panel state.
@@ -170,19 +170,19 @@ public class WardCasesReviewUI : MonoBehaviour
             // Pull the saved score snapshot for this scenario. If no record
             // exists fall back to zero correct and the scenario's question
             // count so the row still renders.
-            int correct, attends;
+            int correct, asked;
             if (!DepartmentManager.Instance.GetScenarioScore(
-                    data, i, out correct, out attends))
+                    data, i, out correct, out asked))
             {
                 correct = 0;
                 // A missing scenario and a missing score record give 0 correct out of 0.
-                attends = scenario != null ? scenario.MCQCount : 0;
+                asked = scenario != null ? scenario.MCQCount : 0;
             }
 
             var row = Instantiate(scenarioRowPrefab, scenarioListParent);
             // The prefab may be kept inactive as a template, so each copy is switched on.
             row.gameObject.SetActive(true);
-            row.Bind(title, correct, attends);
+            row.Bind(title, correct, asked);
             _spawnedRows.Add(row.gameObject);
         }
     }
