@@ -478,8 +478,7 @@ public class DepartmentManager : MonoBehaviour
                 continue;
             }
 
-            int departmentTotal = GetTotalScenarioCount(config);
-            total += departmentTotal;
+            total += GetTotalScenarioCount(config);
             completed += GetCompletedCount(config);
         }
     }

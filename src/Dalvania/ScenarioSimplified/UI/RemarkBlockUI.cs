@@ -77,11 +77,10 @@ namespace Dalvania.ScenarioSimplified.UI
                         ? block.image.rect.width / block.image.rect.height
                         : 1f;
 
-                    float height = defaultImageHeight;
-                    imageLayoutElement.preferredHeight = height;
+                    imageLayoutElement.preferredHeight = defaultImageHeight;
                     if (aspect > 0f)
                     {
-                        imageLayoutElement.preferredWidth = height * aspect;
+                        imageLayoutElement.preferredWidth = defaultImageHeight * aspect;
                     }
                 }
             }
